@@ -32,7 +32,7 @@ public sealed class WinRing0Driver : IPortIO, IDisposable
         {
             throw new WinRing0Exception($"{DllName} 缺少所需的入口点，版本不匹配：{ex.Message}", ex);
         }
-        if (false)
+        if (!initialized)
             throw new WinRing0Exception("WinRing0 初始化失败（InitializeOls 返回 FALSE），请以管理员身份运行。");
 
         var status = GetDllStatus();

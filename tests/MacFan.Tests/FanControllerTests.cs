@@ -147,7 +147,8 @@ public sealed class FanControllerTests
     public void DriverLoadFailureThrowsWinRing0Exception()
     {
         SmcStub.Unload();
-        Assert.Throws<WinRing0Exception>(() => new FanController());
+        var error = Assert.Throws<WinRing0Exception>(() => new FanController());
+        Assert.Contains("InitializeOls", error.Message);
     }
 
     [Theory]
