@@ -41,38 +41,47 @@ public sealed class FanController : IDisposable
     {
         _driver = new WinRing0Driver();
         _driver.Open();
-        _smc = new Applesmc(_driver);
-        _cpuTemp = new(CpuTempKeys);
-        _gpuTemp = new(GpuTempKeys);
-
-        // 风扇数量读取（RE-CR-3：从 FNum 读真实值）。
-        var numBuf = new byte[1];
-        // The value is read as 1 byte. Failing here means no SMC responded at all.
-        if (!_smc.TryReadValue("FNum", numBuf))
-            throw new FanControlException(
-                $"SMC 无响应：无法通过 I/O 端口 0x{Applesmc.DataPort:X3}/0x{Applesmc.CmdPort:X3} 与苹果 SMC 通信。" +
-                "请确认本程序运行在 Intel MacBook 的 Boot Camp 原生 Windows 中（虚拟机、普通 PC 均无法访问该硬件）。");
-        // The count is capped at MaxFans, so a corrupt FNum cannot trigger dozens of probes.
-        var numFans = Math.Min((int)numBuf[0], MaxFans);
-        if (numFans == 0)
-            throw new FanControlException("SMC 报告风扇数为 0（FNum=0），无法进行风扇控制。");
-
-        // Fans whose Mn or Mx cannot be read are skipped, so Fans can be shorter than FNum, and
-        // Fan.Index can have gaps in it.
-        for (var i = 0; i < numFans; i++)
+        try
         {
-            var fan = ReadFanInfo(i);
-            if (fan is not null)
-                _fans.Add(fan);
+            _smc = new Applesmc(_driver);
+            _cpuTemp = new(CpuTempKeys);
+            _gpuTemp = new(GpuTempKeys);
+
+            // 风扇数量读取（RE-CR-3：从 FNum 读真实值）。
+            var numBuf = new byte[1];
+            // The value is read as 1 byte. Failing here means no SMC responded at all.
+            if (!_smc.TryReadValue("FNum", numBuf))
+                throw new FanControlException(
+                    $"SMC 无响应：无法通过 I/O 端口 0x{Applesmc.DataPort:X3}/0x{Applesmc.CmdPort:X3} 与苹果 SMC 通信。" +
+                    "请确认本程序运行在 Intel MacBook 的 Boot Camp 原生 Windows 中（虚拟机、普通 PC 均无法访问该硬件）。");
+            // The count is capped at MaxFans, so a corrupt FNum cannot trigger dozens of probes.
+            var numFans = Math.Min((int)numBuf[0], MaxFans);
+            if (numFans == 0)
+                throw new FanControlException("SMC 报告风扇数为 0（FNum=0），无法进行风扇控制。");
+
+            // Fans whose Mn or Mx cannot be read are skipped, so Fans can be shorter than FNum, and
+            // Fan.Index can have gaps in it.
+            for (var i = 0; i < numFans; i++)
+            {
+                var fan = ReadFanInfo(i);
+                if (fan is not null)
+                    _fans.Add(fan);
+            }
+
+            if (_fans.Count == 0)
+                throw new FanControlException(
+                    "未能读取到任何风扇的最小/最大转速（F{n}Mn/F{n}Mx），无法进行风扇控制。");
+
+            // 初始化时刷新一次实际转速。
+            foreach (var fan in _fans)
+                RefreshFanRpm(fan);
         }
-
-        if (_fans.Count == 0)
-            throw new FanControlException(
-                "未能读取到任何风扇的最小/最大转速（F{n}Mn/F{n}Mx），无法进行风扇控制。");
-
-        // 初始化时刷新一次实际转速。
-        foreach (var fan in _fans)
-            RefreshFanRpm(fan);
+        catch
+        {
+            // The caller gets no object to dispose, so the opened driver is released here.
+            _driver.Dispose();
+            throw;
+        }
     }
 
     /// <summary>按固定 key 描述读取单个风扇的 label、类型、Mn/Mx 与 Md 是否存在。</summary>

@@ -155,11 +155,13 @@ public sealed class FanControllerTests
     [InlineData("")]                                // no FNum
     [InlineData("FNum ui8  00")]                    // FNum=0
     [InlineData("FNum ui8  01\nF0Mx fpe2 5DC0")]    // no fan with a readable Mn
-    public void ConstructorRejectsSmcWithoutUsableFans(string table)
+    public void ConstructorRejectsSmcWithoutUsableFansAndReleasesDriver(string table)
     {
         SmcStub.Load(table);
         Assert.Throws<FanControlException>(() => new FanController());
-        SmcStub.ReleaseLeakedHandle();
+        // The failed constructor has released the driver, so with no key table it cannot open again.
+        SmcStub.Unload();
+        Assert.Throws<WinRing0Exception>(() => SmcStub.OpenDriver());
     }
 
     [Fact]

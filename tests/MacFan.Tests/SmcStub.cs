@@ -35,10 +35,6 @@ internal static class SmcStub
     [DllImport("libc", EntryPoint = "unsetenv")]
     private static extern int UnsetEnv(string name);
 
-    /// <summary>FanController 的构造函数抛出异常时不会关闭驱动；释放其句柄，下一个测试才会重新读表。</summary>
-    [DllImport("WinRing0x64.dll", EntryPoint = "DeinitializeOls")]
-    public static extern void ReleaseLeakedHandle();
-
     /// <summary>写入 key 表，替身在下一次无句柄的 InitializeOls 时读取它。</summary>
     public static void Load(string table)
     {
