@@ -1,4 +1,4 @@
-#:project ../001_MacFanCore/MacFan.Core.csproj
+#:project ../MacFan.Core/MacFan.Core.csproj
 
 using MacFan.Core;
 
