@@ -39,7 +39,7 @@ public sealed class Applesmc
     private const int WaitLoops = 24;
     private const int BackoffAfterLoop = 9;
 
-    /// <summary>SMC 单次读/写最大数据长度（RE-CR-4，约定常量）。</summary>
+    /// <summary>SMC 单次读/写最大数据长度（约定常量）。</summary>
     public const int MaxDataLength = 32;
 
     /// <summary>
@@ -122,7 +122,7 @@ public sealed class Applesmc
     }
 
     /// <summary>
-    /// 按下标读取 key 名称（对应原实现 smc_get_key_by_index，cmd 0x12，RE-D3'' 枚举降级）。
+    /// 按下标读取 key 名称（对应原实现 smc_get_key_by_index，cmd 0x12）。
     /// </summary>
     /// <param name="index">0 起始下标。</param>
     /// <param name="key">返回的 4 字符 key。</param>
@@ -310,7 +310,7 @@ public sealed class Applesmc
     }
 
     /// <summary>
-    /// 执行完整的写入协议（移植自 smc_write_value：cmd + key + clen + data，RE-CR-1）。
+    /// 执行完整的写入协议（移植自 smc_write_value：cmd + key + clen + data）。
     /// </summary>
     private bool WriteSmc(byte cmd, byte[] keyArg, byte[] data)
     {

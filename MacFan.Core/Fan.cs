@@ -1,7 +1,7 @@
 namespace MacFan.Core;
 
 /// <summary>
-/// 单个风扇的静态描述 + 运行时状态（RE-CR-1/CR-2）。
+/// 单个风扇的静态描述 + 运行时状态。
 /// 各 key 的数据类型与长度按风扇读取，不再假设固定 fpe2/2 字节。
 /// </summary>
 public sealed class Fan
@@ -42,10 +42,10 @@ public sealed class Fan
     /// <summary>目标转速 key（F{n}Tg）的数据长度。</summary>
     public byte TgLen { get; init; } = 4;
 
-    /// <summary>该风扇是否支持 F{n}Md 模式（RE-CR-3：双模自动降级）。</summary>
+    /// <summary>该风扇是否支持 F{n}Md 模式（双模自动降级）。</summary>
     public bool SupportsMode { get; init; }
 
-    /// <summary>启动时 F{n}Mn 的原始字节，供退出恢复等值回写（RE-CR-6）。</summary>
+    /// <summary>启动时 F{n}Mn 的原始字节，供退出恢复等值回写。</summary>
     public byte[] OriginalMinRaw { get; init; } = [];
 
     /// <summary>当前实际转速（RPM）。-1 表示尚未读取。</summary>

@@ -3,18 +3,18 @@ using System.Text;
 namespace MacFan.Core;
 
 /// <summary>
-/// MacBook Pro 的高层风扇控制抽象（RE-CR-1~CR-6）。
+/// MacBook Pro 的高层风扇控制抽象。
 ///
 /// 要点
 /// - 风扇数 FNum 为运行时值（可支持 0~10 个）。
 /// - 每个风扇的 key 数据类型与长度不再假设固定（F{n}Ac/Mn/Mx/Tg 按风扇读取）。
 /// - 双模自动降级：F{n}Md 存在则写 Md=1 + F{n}Tg 目标转速；否则写 F{n}Mn 提升最小转速。
-/// - 退出恢复：Md 模式写回 Md=0，否则恢复原始 F{n}Mn 字节（RE-CR-6）。
+/// - 退出恢复：Md 模式写回 Md=0，否则恢复原始 F{n}Mn 字节。
 /// - cpu_temp/gpu_temp 接入候选 key 缓存与失败退避。
 /// </summary>
 public sealed class FanController : IDisposable
 {
-    /// <summary>SMC 理论风扇数上限（RE-CR-3）。</summary>
+    /// <summary>SMC 理论风扇数上限。</summary>
     private const int MaxFans = 10;
 
     private static readonly string[] CpuTempKeys = ["TC0P", "TC0D", "TCAH"];
@@ -47,7 +47,7 @@ public sealed class FanController : IDisposable
             _cpuTemp = new(CpuTempKeys);
             _gpuTemp = new(GpuTempKeys);
 
-            // 风扇数量读取（RE-CR-3：从 FNum 读真实值）。
+            // 风扇数量读取（从 FNum 读真实值）。
             var numBuf = new byte[1];
             // The value is read as 1 byte. Failing here means no SMC responded at all.
             if (!_smc.TryReadValue("FNum", numBuf))
@@ -89,13 +89,13 @@ public sealed class FanController : IDisposable
     {
         var n = index.ToString();
 
-        // 当前转速 key 类型探测（RE-CR-1）。失败则降级为 fpe2。
+        // 当前转速 key 类型探测。失败则降级为 fpe2。
         ProbeKeyType($"F{n}Ac", "fpe2", 2, out var acType, out var acLen);
         ProbeKeyType($"F{n}Mn", "fpe2", 2, out var mnType, out var mnLen);
         ProbeKeyType($"F{n}Mx", "fpe2", 2, out var mxType, out var mxLen);
         ProbeKeyType($"F{n}Tg", "flt ", 4, out var tgType, out var tgLen);
 
-        // 读取真实 Mn/Mx 以获得安全最小/最大值（RE-CR-1：以真实 Mn 为准）。
+        // 读取真实 Mn/Mx 以获得安全最小/最大值（以真实 Mn 为准）。
         var mnBuf = new byte[mnLen];
         var mxBuf = new byte[mxLen];
         if (!_smc.TryReadValue($"F{n}Mn", mnBuf) || !_smc.TryReadValue($"F{n}Mx", mxBuf))
@@ -110,7 +110,7 @@ public sealed class FanController : IDisposable
         // inverted, and that would make Math.Clamp throw.
         if (maxRpm < minRpm) maxRpm = minRpm;
 
-        // 探测 Md 支持（RE-CR-3）。Md 是 u8 类型（长度 1）。
+        // 探测 Md 支持。Md 是 u8 类型（长度 1）。
         var supportsMode = false;
         var mdBuf = new byte[1];
         // A failed Md read gets one retry before the fan falls back to the Mn method. A single
