@@ -35,10 +35,8 @@ internal sealed class TemperatureSensor
         if (_cachedKey is not null)
         {
             var buf = new byte[_cachedLen];
-            bool ok;
-            double value;
-            ok = smc.TryReadValue(_cachedKey, buf);
-            value = ok ? Decode(_cachedType, buf) : 0;
+            var ok = smc.TryReadValue(_cachedKey, buf);
+            var value = ok ? Decode(_cachedType, buf) : 0;
             if (ok && IsValid(value))
             {
                 _consecutiveFailures = 0;
@@ -67,18 +65,18 @@ internal sealed class TemperatureSensor
         {
             // If key info fails, len is 0 and the candidate is skipped, so the empty type used
             // below never actually applies.
-            var keyType = smc.TryGetKeyInfo(key, out var len, out var typeName);
+            var hasInfo = smc.TryGetKeyInfo(key, out var len, out var typeName);
             if (len == 0 || len > Applesmc.MaxDataLength)
                 continue;
 
             var buf = new byte[len];
             if (!smc.TryReadValue(key, buf))
                 continue;
-            var value = Decode(keyType ? typeName : string.Empty, buf);
+            var value = Decode(hasInfo ? typeName : string.Empty, buf);
             if (!IsValid(value))
                 continue;
             _cachedKey = key;
-            _cachedType = keyType ? typeName : string.Empty;
+            _cachedType = hasInfo ? typeName : string.Empty;
             _cachedLen = len;
             return value;
         }
